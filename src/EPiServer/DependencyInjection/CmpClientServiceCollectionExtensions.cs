@@ -2,7 +2,8 @@
  * Registers the client in three steps. Options are bound from the configuration section and then
  * passed to the caller's delegate, and they are validated at startup. A named HttpClient is then
  * built on a socket handler with redirects disabled, wrapped by the JSON and redirect handlers.
- * Finally, each of the three client interfaces is mapped to CmpClient.
+ * Finally, the memory cache that holds bearer tokens is added where absent, and each of the three
+ * client interfaces is mapped to CmpClient.
  */
 namespace EPiServer.DependencyInjection;
 
@@ -83,6 +84,8 @@ internal static class CmpClientServiceCollectionExtensions
             })
             .AddHttpMessageHandler<CmpJsonContentHandler>()
             .AddHttpMessageHandler<CmpRedirectHandler>();
+
+        services.AddMemoryCache();
 
         // Each interface gets its own singleton CmpClient instance, and TryAdd leaves any earlier
         // registration in place.
