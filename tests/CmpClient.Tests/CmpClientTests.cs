@@ -121,7 +121,7 @@ public sealed class CmpClientTests : IDisposable
     [Theory]
     [InlineData("c2VjcmV0", "secret")]
     [InlineData("not base64!", "not base64!")]
-    public async Task Authentication_HmacSignsKeyMethodPathEpochNonceAndBodyHashWithTheSecret(string secret, string key)
+    public async Task Authentication_HmacSignsKeyMethodPathEpochNonceAndBodyHashWithTheSecret(string secret, string signingKey)
     {
         await Client<ICmpClient>(new() { ["ClientSecret"] = secret }).PostAsync<JsonElement>("things", new Line("page"));
 
@@ -129,7 +129,7 @@ public sealed class CmpClientTests : IDisposable
         Assert.StartsWith("epi-hmac client:", authorization);
         string[] parts = authorization["epi-hmac ".Length..].Split(':');
         string bodyHash = Convert.ToBase64String(MD5.HashData(Array.Empty<byte>()));
-        byte[] signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes($"clientPOST/v3/things{parts[1]}{parts[2]}{bodyHash}"));
+        byte[] signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes(signingKey), Encoding.UTF8.GetBytes($"clientPOST/v3/things{parts[1]}{parts[2]}{bodyHash}"));
         Assert.Equal(Convert.ToBase64String(signature), parts[3]);
     }
 
