@@ -16,9 +16,9 @@ internal sealed class LoopbackServer : IDisposable
     private readonly HttpListener _listener = new();
     private readonly Func<RecordedRequest, HttpListenerResponse, string> _answer;
 
-    public LoopbackServer(Func<RecordedRequest, HttpListenerResponse, string>? answer = null)
+    public LoopbackServer(Func<RecordedRequest, HttpListenerResponse, string> answer)
     {
-        _answer = answer ?? ((_, _) => "{}");
+        _answer = answer;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         Url = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
