@@ -23,10 +23,16 @@ var assets = JsonSerializer.Deserialize<Asset[]>(
 
 app.Use(async (context, next) =>
 {
-    if (context.Request.Path.StartsWithSegments("/v3") && !Authenticated(context.Request))
+    if (context.Request.Path.StartsWithSegments("/v3"))
     {
-        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-        return;
+        context.Request.EnableBuffering();
+        string body = await new StreamReader(context.Request.Body).ReadToEndAsync();
+        context.Request.Body.Position = 0;
+        if (!Authenticated(context.Request, body))
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
     }
     await next();
 });
@@ -73,8 +79,8 @@ app.MapGet("/v3/asset-urls/{id}", (string id) =>
 app.Run();
 
 // Accepts what CmpClient sends: the X-USER-SSO-ID header, a bearer token issued above that has not
-// expired, or an epi-hmac header signed with the configured client's secret over an empty body.
-bool Authenticated(HttpRequest request)
+// expired, or an epi-hmac header signed with the configured client's secret over the request body.
+bool Authenticated(HttpRequest request, string body)
 {
     if (request.Headers.ContainsKey("X-USER-SSO-ID"))
     {
@@ -98,7 +104,7 @@ bool Authenticated(HttpRequest request)
     {
         secret = Encoding.UTF8.GetBytes(clientSecret);
     }
-    string bodyMd5 = Convert.ToBase64String(MD5.HashData(Array.Empty<byte>()));
+    string bodyMd5 = Convert.ToBase64String(MD5.HashData(Encoding.UTF8.GetBytes(body)));
     string signed = key + request.Method + request.Path.Value + epoch + nonce + bodyMd5;
     return Convert.ToBase64String(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(signed))) == signature;
 }

@@ -128,7 +128,7 @@ public sealed class CmpClientTests : IDisposable
         string authorization = Assert.Single(_server.Requests).Headers["Authorization"]!;
         Assert.StartsWith("epi-hmac client:", authorization);
         string[] parts = authorization["epi-hmac ".Length..].Split(':');
-        string bodyHash = Convert.ToBase64String(MD5.HashData(Array.Empty<byte>()));
+        string bodyHash = Convert.ToBase64String(MD5.HashData(Encoding.UTF8.GetBytes("""{"contentId":"page"}""")));
         byte[] signature = HMACSHA256.HashData(Encoding.UTF8.GetBytes(signingKey), Encoding.UTF8.GetBytes($"clientPOST/v3/things{parts[1]}{parts[2]}{bodyHash}"));
         Assert.Equal(Convert.ToBase64String(signature), parts[3]);
     }
@@ -185,14 +185,14 @@ public sealed class CmpClientTests : IDisposable
     }
 
     [Fact]
-    public async Task Pipeline_FollowsOneRedirectWithTheSameMethodHeadersAndBodyButNotASecond()
+    public async Task Pipeline_FollowsOneRedirectWithTheSameMethodBodyAndSameOriginCredentialsButNotASecond()
     {
         _answer = (request, response) =>
         {
             if (request.Path != "/v3/moved")
             {
                 response.StatusCode = 308;
-                response.RedirectLocation = $"{_server.Url}v3/moved";
+                response.RedirectLocation = "/v3/moved";
             }
             return """{"trackingId":"t1"}""";
         };
@@ -207,5 +207,10 @@ public sealed class CmpClientTests : IDisposable
         _answer = (_, response) => { response.StatusCode = 308; response.RedirectLocation = $"{_server.Url}v3/again"; return "{}"; };
         await Assert.ThrowsAsync<HttpRequestException>(() => Client<ICmpClient>().PostAsync<Lineage>("things", new Line("page")));
         Assert.Equal(4, _server.Requests.Count);
+
+        using var other = new LoopbackServer((_, _) => "{}");
+        _answer = (_, response) => { response.StatusCode = 308; response.RedirectLocation = $"{other.Url}v3/moved"; return "{}"; };
+        await Client<ICmpClient>().PostAsync<JsonElement>("things", new Line("page"));
+        Assert.Null(Assert.Single(other.Requests).Headers["Authorization"]);
     }
 }

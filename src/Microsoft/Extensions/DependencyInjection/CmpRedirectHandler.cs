@@ -1,8 +1,9 @@
 /*
  * Follows one redirect by hand, because the primary handler has automatic redirects turned off.
  * Several of the listed names are aliases for the same codes, so the check covers 301, 302, 303,
- * 307 and 308. A copy of the request is sent to the Location header. Only one hop is followed, and
- * a second redirect response is returned as it is.
+ * 307 and 308. A copy of the request is sent to the Location header, resolved against the request
+ * URI; the credential headers are copied only when the scheme, host and port stay the same. Only
+ * one hop is followed, and a second redirect response is returned as it is.
  */
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -28,7 +29,8 @@ internal sealed class CmpRedirectHandler : DelegatingHandler
         {
             // When Location is null, CloneRequest falls back to the original request URI, so the
             // same address is requested again.
-            var newRequest = CloneRequest(request, response.Headers.Location);
+            var newRequest = CloneRequest(request, response.Headers.Location is { } location ? new Uri(request.RequestUri!, location) : null);
+            response.Dispose();
             return await base.SendAsync(newRequest, cancellationToken);
         }
         return response;
@@ -49,9 +51,13 @@ internal sealed class CmpRedirectHandler : DelegatingHandler
             clone.Options.TryAdd(prop.Key, prop.Value);
         }
 
+        bool sameOrigin = Uri.Compare(clone.RequestUri, req.RequestUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
         foreach (var h in req.Headers)
         {
-            clone.Headers.TryAddWithoutValidation(h.Key, h.Value);
+            if (sameOrigin || (h.Key != "Authorization" && h.Key != "X-USER-SSO-ID"))
+            {
+                clone.Headers.TryAddWithoutValidation(h.Key, h.Value);
+            }
         }
 
         return clone;

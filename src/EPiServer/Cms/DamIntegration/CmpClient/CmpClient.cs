@@ -79,7 +79,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
     {
         // The URI stays relative, and HttpClient resolves it against BaseAddress when the request
         // is sent.
-        HttpRequestMessage request = new HttpRequestMessage(method, relativeUri);
+        using HttpRequestMessage request = new HttpRequestMessage(method, relativeUri);
         HttpClient httpClient = _httpClientFactory.CreateClient(httpClientName);
 
         // Keep the named client's base address in sync when a call uses a different API URL.
@@ -109,7 +109,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         await AuthenticateRequest(httpClient, tokenUrl, cmpClientOptions, request);
 
         // Send the request
-        HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken);
+        using HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken);
 
         // if status code is not 2xx, throw HttpRequestException
         response.EnsureSuccessStatusCode();
@@ -220,8 +220,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
 
     internal async static Task<string> GetHmacHeaderAsync(HttpRequestMessage request, HttpClient httpClient, string appKey, string secretKey)
     {
-        await Task.CompletedTask;
-        string requestBody = string.Empty;
+        string requestBody = request.Content == null ? string.Empty : await request.Content.ReadAsStringAsync();
         // Relative request URIs are combined with BaseAddress, which must be set by this point.
         string requestUrl = request.RequestUri?.IsAbsoluteUri ?? false ? request.RequestUri.ToString() : new Uri(httpClient.BaseAddress!, request.RequestUri).ToString();
 
@@ -237,7 +236,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         AuthenticationHeaderValue headerValue = await _cache.GetOrCreateAsync(tokenCacheKey, async (entry) =>
         {
             var token = new { client_id = option.ClientId, client_secret = option.ClientSecret, grant_type = "client_credentials" };
-            var result = await httpClient.PostAsJsonAsync(tokenUrl, token);
+            using var result = await httpClient.PostAsJsonAsync(tokenUrl, token);
 
             result.EnsureSuccessStatusCode();
 
