@@ -18,7 +18,7 @@ internal static class CmpClientServiceCollectionExtensions
     /// <summary>
     /// "Dalnonix:Cmp:Client"
     /// </summary>
-    internal static readonly string CmpClientSectionPath = $"Dalnonix:Cmp:Client";
+    internal static readonly string CmpClientSectionPath = "Dalnonix:Cmp:Client";
 
     /// <summary>
     /// Add CmpClient via service collections
@@ -58,12 +58,11 @@ internal static class CmpClientServiceCollectionExtensions
         services.TryAddTransient<CmpJsonContentHandler>();
         services.TryAddTransient<CmpRedirectHandler>();
 
-        var httpClientName = CmpClient.CmpOpenApiClientNamed;
         // The first handler added is the outermost one, so the JSON content type is set on
         // whatever the redirect handler returns, including the response to a resent request.
         services
             .AddHttpClient(
-                httpClientName,
+                CmpClient.CmpOpenApiClientNamed,
                 (sp, client) =>
                 {
                     // Options are read each time a client is created, so BaseAddress follows the

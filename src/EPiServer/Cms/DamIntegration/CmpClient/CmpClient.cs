@@ -224,8 +224,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         // Relative request URIs are combined with BaseAddress, which must be set by this point.
         string requestUrl = request.RequestUri?.IsAbsoluteUri ?? false ? request.RequestUri.ToString() : new Uri(httpClient.BaseAddress!, request.RequestUri).ToString();
 
-        string header = GenerateEpiHmacHeader(request.Method.Method, requestUrl, requestBody, appKey, secretKey);
-        return header;
+        return GenerateEpiHmacHeader(request.Method.Method, requestUrl, requestBody, appKey, secretKey);
     }
 
     private async Task<AuthenticationHeaderValue> GetAccessToken(HttpClient httpClient, Uri tokenUrl, CmpClientOptions option)
@@ -233,7 +232,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         string tokenCacheKey = $"{AuthCacheKey}:{option.ClientId}";
         // On a cache miss, the client id, secret and client_credentials grant type are posted as
         // JSON to the token URL, and a failing status throws.
-        AuthenticationHeaderValue headerValue = await _cache.GetOrCreateAsync(tokenCacheKey, async (entry) =>
+        return await _cache.GetOrCreateAsync(tokenCacheKey, async (entry) =>
         {
             var token = new { client_id = option.ClientId, client_secret = option.ClientSecret, grant_type = "client_credentials" };
             using var result = await httpClient.PostAsJsonAsync(tokenUrl, token);
@@ -244,9 +243,8 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
             // The entry expires 30 seconds before the token does. For example, an Expires_In of
             // 3600 keeps the token cached for 3570 seconds.
             entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(bearer.Expires_In - 30); // limit the access token by 30 sec
-            return new AuthenticationHeaderValue(bearer.Token_Type, bearer.Access_Token) ?? throw new InvalidOperationException("Failed to create AuthenticationHeaderValue.");
+            return new AuthenticationHeaderValue(bearer.Token_Type, bearer.Access_Token);
         }) ?? throw new InvalidOperationException("Failed to retrieve access token.");
-        return headerValue;
     }
 
     /// <summary>
