@@ -22,7 +22,7 @@ internal static class CmpClientServiceCollectionExtensions
 
     /// <summary>
     /// Add CmpClient via service collections
-    /// Intended to be used with <see cref="Microsoft.Extensions.Configuration"/> as CmpOpenApiClientOptions data is retrived from appsettings by default.
+    /// Intended to be used with <see cref="Microsoft.Extensions.Configuration"/> as <see cref="CmpClientOptions"/> data is retrieved from appsettings by default.
     /// </summary>
     /// <param name="services"></param>
     /// <returns></returns>

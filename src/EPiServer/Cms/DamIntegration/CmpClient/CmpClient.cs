@@ -124,7 +124,7 @@ internal sealed class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         return await SendAsync<T>(relativeUri, HttpMethod.Post, extraData);
     }
 
-    public async Task<T> List<T>(object extraData, CmpClientOptions cmpClientOptions = null)
+    public async Task<T> List<T>(object extraData, CmpClientOptions? cmpClientOptions = null)
     {
         return await SendAsync<T>(cmpClientOptions, "asset-lineages", HttpMethod.Get, extraData);
     }

@@ -39,7 +39,7 @@ public class CmpClientOptions
     public bool DegradedMode { get; set; }
 
     /// <summary>
-    /// HMAC is uaeing epi-hmac on top of http.
+    /// HMAC is using epi-hmac on top of http.
     /// </summary>
     /// <remarks>
     /// e.g. epi-hmac {AppKey}:{CurrentEpochTimestampInMilliSeconds}:{Nonce}:{Base64Signature}
